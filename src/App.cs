@@ -49,6 +49,7 @@ public partial class App : System.Windows.Application
             // Retries 40 times at 250 ms, about 10 seconds in total, while the destination file is
             // still locked. Errors other than IO or access errors are not caught here and end the
             // loop.
+            Exception? lastError = null;
             for (var attempt = 0; attempt < 40; attempt++)
             {
                 try
@@ -70,15 +71,19 @@ public partial class App : System.Windows.Application
                     });
                     return;
                 }
-                catch (IOException)
+                catch (IOException ex)
                 {
+                    lastError = ex;
                     Thread.Sleep(250);
                 }
-                catch (UnauthorizedAccessException)
+                catch (UnauthorizedAccessException ex)
                 {
+                    lastError = ex;
                     Thread.Sleep(250);
                 }
             }
+
+            MessageBox.Show($"The update could not be copied to {destination}: {lastError?.Message}", "DrareVan", MessageBoxButton.OK, MessageBoxImage.Error);
         }
         finally
         {
