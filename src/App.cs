@@ -56,8 +56,8 @@ public partial class App : System.Windows.Application
                 {
                     File.Copy(source, destination, true);
                     var workingDirectory = Path.GetDirectoryName(destination) ?? Environment.CurrentDirectory;
-                    var cacheDire = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SoldeNix", "System", "bundle-cache");
-                    Directory.CreateDirectory(cacheDire);
+                    var cacheDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SoldeNix", "System", "bundle-cache");
+                    Directory.CreateDirectory(cacheDirectory);
                     Process.Start(new ProcessStartInfo
                     {
                         FileName = destination,
@@ -66,7 +66,7 @@ public partial class App : System.Windows.Application
                         CreateNoWindow = false,
                         Environment =
                         {
-                            ["DOTNET_BUNDLE_EXTRACT_BASE_DIR"] = cacheDire
+                            ["DOTNET_BUNDLE_EXTRACT_BASE_DIR"] = cacheDirectory
                         }
                     });
                     return;
